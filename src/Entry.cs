@@ -84,7 +84,7 @@ namespace MIRIVO.Bg.EdnaModule
                 // The mode goes in the first byte of a four-byte payload, and the other three
                 // bytes are zero. The result is not checked, so the stored flag below is updated
                 // even if the firmware rejects the call.
-                var result = _wmi.BiosWmiCmd_Set(0x02, 0x4c, new byte[] { (byte)mode, 0, 0, 0 });
+                _wmi.BiosWmiCmd_Set(0x02, 0x4c, new byte[] { (byte)mode, 0, 0, 0 });
 
                 var setting = SystemControlStorageDataHelper.GetStorageInfo();
                 // Keeps the shared power-saver flag in line with what was sent, so other readers
@@ -122,10 +122,10 @@ namespace MIRIVO.Bg.EdnaModule
                     TabletShapeMode = _powerLineStatus == PowerLineStatus.Offline && ednaModeData.TabletMode.IsPowerSaverModeInLastDC ? DptfMode.PowerSaverMode : ednaModeData.TabletMode.LastSelectedNonPowerSaverMode,
                 };
 
-                var message1 = CryptographyHelper.EncryptCommand("EdnaSystemControl.NotifyUiUpdate", JsonConvert.SerializeObject(settings), _publicKey);
+                var message = CryptographyHelper.EncryptCommand("EdnaSystemControl.NotifyUiUpdate", JsonConvert.SerializeObject(settings), _publicKey);
 
                 // Blocks until the message has been sent; failures are only logged.
-                _connection.AppServiceConnection.SendMessageAsync(message1).AsTask().Wait();
+                _connection.AppServiceConnection.SendMessageAsync(message).AsTask().Wait();
             }
             catch (Exception exception)
             {
@@ -175,7 +175,6 @@ namespace MIRIVO.Bg.EdnaModule
             {
                 var result = CryptographyHelper.DecryptCommand(args.Request.Message, _privateKey);
                 string mainCommand = result.Key;
-                string parameter = result.Value;
                 switch (mainCommand)
                 {
                     case "EdnaSystemControl.SetModeRequest":
