@@ -114,12 +114,12 @@ namespace MIRIVO.Bg.EdnaModule
             {
                 // Sends the effective mode for both shapes, not only the current one, using the
                 // same battery rule as LoadSettingAndSetToBios.
-                var ednaModeData = EdnaStorageDataHelper.GetStorageInfo();
+                var storage = EdnaStorageDataHelper.GetStorageInfo();
                 var settings = new NotifyEdnaUiSettings
                 {
                     PowerStatus = _powerLineStatus == PowerLineStatus.Offline ? PowerStatus.BatteryMode : PowerStatus.PowerMode,
-                    NotebookShapeMode = _powerLineStatus == PowerLineStatus.Offline && ednaModeData.NotebookMode.IsPowerSaverModeInLastDC ? DptfMode.PowerSaverMode : ednaModeData.NotebookMode.LastSelectedNonPowerSaverMode,
-                    TabletShapeMode = _powerLineStatus == PowerLineStatus.Offline && ednaModeData.TabletMode.IsPowerSaverModeInLastDC ? DptfMode.PowerSaverMode : ednaModeData.TabletMode.LastSelectedNonPowerSaverMode,
+                    NotebookShapeMode = _powerLineStatus == PowerLineStatus.Offline && storage.NotebookMode.IsPowerSaverModeInLastDC ? DptfMode.PowerSaverMode : storage.NotebookMode.LastSelectedNonPowerSaverMode,
+                    TabletShapeMode = _powerLineStatus == PowerLineStatus.Offline && storage.TabletMode.IsPowerSaverModeInLastDC ? DptfMode.PowerSaverMode : storage.TabletMode.LastSelectedNonPowerSaverMode,
                 };
 
                 var message = CryptographyHelper.EncryptCommand("EdnaSystemControl.NotifyUiUpdate", JsonConvert.SerializeObject(settings), _publicKey);
