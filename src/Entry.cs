@@ -41,10 +41,10 @@ namespace MIRIVO.Bg.EdnaModule
 
         private void NotebookShapeChangedEventHandler(object sender, NotebookShape shape)
         {
-            BgLoggingHelper.Log($"{ModuleInfo.ModuleName} NoetbookShapeChangedEventHandler start");
+            BgLoggingHelper.Log($"{ModuleInfo.ModuleName} NotebookShapeChangedEventHandler start");
             LoadSettingAndSetToBios();
             NotifyUI();
-            BgLoggingHelper.Log($"{ModuleInfo.ModuleName} NoetbookShapeChangedEventHandler end");
+            BgLoggingHelper.Log($"{ModuleInfo.ModuleName} NotebookShapeChangedEventHandler end");
         }
 
         private static readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
